@@ -583,7 +583,7 @@ namespace R0Installer
                 {
                     client.Encoding = Encoding.UTF8;
                     client.Headers.Add("User-Agent", USER_AGENT);
-                    string json = await client.DownloadStringTaskAsync(API_URL);
+                    string json = await client.DownloadStringTaskAsync(Program.Setting("R0_API_URL", API_URL));
                     
                     mainVersion = ExtractJsonValue(json, "version");
                     mainDownloadUrl = ExtractJsonValue(json, "download_url_cdn").Replace("\\/", "/");

@@ -13,6 +13,16 @@ namespace R0Installer
         private const string UPDATE_CHECK_AC_API = "https://api.updates.example/v2/update/check_ac?v={0}";
         private const string USER_AGENT = "r0_installer";
 
+        // The environment variables of the same names, where set, point the checks elsewhere.
+        internal static readonly string UpdateCheckApi = Setting("R0_UPDATE_CHECK_API", UPDATE_CHECK_API);
+        internal static readonly string UpdateCheckAcApi = Setting("R0_UPDATE_CHECK_AC_API", UPDATE_CHECK_AC_API);
+
+        internal static string Setting(string name, string defaultValue)
+        {
+            string value = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrEmpty(value) ? defaultValue : value;
+        }
+
         [STAThread]
         static void Main(string[] args)
         {
@@ -28,7 +38,7 @@ namespace R0Installer
                 
                 if (updateMode == "update")
                 {
-                    bool hasUpdate = CheckForUpdateSync(currentVersion, UPDATE_CHECK_API);
+                    bool hasUpdate = CheckForUpdateSync(currentVersion, UpdateCheckApi);
                     if (!hasUpdate)
                     {
                         // "OK" on standard output means the caller's version is current and no
@@ -41,7 +51,7 @@ namespace R0Installer
                 }
                 else if (updateMode == "update_ac")
                 {
-                    bool hasUpdate = CheckForUpdateSync(currentVersion, UPDATE_CHECK_AC_API);
+                    bool hasUpdate = CheckForUpdateSync(currentVersion, UpdateCheckAcApi);
                     if (!hasUpdate)
                     {
                         Console.WriteLine("OK");
