@@ -427,9 +427,7 @@ namespace R0Installer
             {
                 OnStatusUpdate($"更新出错: {ex.Message}");
                 Console.WriteLine($"ERROR: {ex.Message}");
-                // Thread.Sleep blocks the UI thread, so the error text set above may not repaint
-                // and the window stays unresponsive for these five seconds before exiting.
-                System.Threading.Thread.Sleep(5000);
+                await Task.Delay(5000);
                 Application.Exit();
             }
         }
