@@ -54,7 +54,7 @@ namespace R0Installer
             {
                 string fileName = Path.GetFileName(new Uri(info.download_url).LocalPath);
                 string savePath = Path.Combine(Path.GetTempPath(), fileName);
-                ReportStatus("正在下载安装程序...");
+                OnStatus?.Invoke("正在下载安装程序...");
                 await DownloadFile(info.download_url, savePath, 0, 100, "正在下载安装程序");
 
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -96,12 +96,13 @@ namespace R0Installer
             try
             {
                 string step = count > 1 ? $" ({index + 1}/{count})" : "";
-                ReportStatus($"正在下载更新包{step}...");
+                OnStatus?.Invoke($"正在下载更新包{step}...");
                 int start = index * 100 / count;
                 int span = 100 / count;
-                await DownloadFile(downloadUrl, packagePath, start, span * 8 / 10, $"正在下载更新包{step}");
+                int downloadSpan = span * 8 / 10;
+                await DownloadFile(downloadUrl, packagePath, start, downloadSpan, $"正在下载更新包{step}");
 
-                OnProgress?.Invoke(start + span * 8 / 10, $"正在应用更新包{step}...");
+                OnProgress?.Invoke(start + downloadSpan, $"正在应用更新包{step}...");
                 Dictionary<string, byte[]> results = new Dictionary<string, byte[]>();
                 PatchManifest manifest;
                 using (ZipArchive zip = ZipFile.OpenRead(packagePath))
@@ -169,11 +170,6 @@ namespace R0Installer
             client.Encoding = Encoding.UTF8;
             client.Headers.Add("User-Agent", USER_AGENT);
             return client;
-        }
-
-        private void ReportStatus(string message)
-        {
-            OnStatus?.Invoke(message);
         }
 
         private static string LocalPath(string installPath, string relativePath)
