@@ -997,6 +997,10 @@ namespace R0Installer
                     
                     response = (HttpWebResponse)(await Task.Factory.FromAsync(
                         request.BeginGetResponse, request.EndGetResponse, null));
+                    if (response.StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        throw new WebException("服务器不支持分段下载");
+                    }
                     
                     responseStream = response.GetResponseStream();
                     byte[] buffer = new byte[8192];
@@ -1035,6 +1039,10 @@ namespace R0Installer
                             string speedInfo = FormatSpeed(currentSpeed);
                             UpdateStepProgress(overallPercent, $"正在下载{displayName} {sizeInfo} {speedInfo}");
                         }
+                    }
+                    if (chunk.Downloaded < chunk.EndPos - chunk.StartPos + 1)
+                    {
+                        throw new IOException("下载不完整");
                     }
                     
                     break;

@@ -1,7 +1,8 @@
 // Stand-in server for the platform's API and download host, which cannot be had here. It serves
-// the files of one folder under /files/ (HEAD with their length, Range requests with 206), the
-// version index at /index and the update checks at /check?v= and /check_ac?v=, all worked out
-// from the folder's release data, releases.txt (its format is in the README).
+// the files of one folder under /files/ (HEAD with their length, Range requests with 206 unless
+// told to ignore them), the version index at /index and the update checks at /check?v= and
+// /check_ac?v=, all worked out from the folder's release data, releases.txt (its format is in
+// the README).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +22,9 @@ public class StubServer
     /// <summary>False: HEAD answers carry no length.</summary>
     public bool HeadLength = true;
 
+    /// <summary>False: Range headers are ignored and the whole file comes with 200.</summary>
+    public bool Ranges = true;
+
     /// <summary>Each request as "METHOD path" and, for a ranged one, its range.</summary>
     public readonly List<string> Requests = new List<string>();
 
@@ -35,11 +39,12 @@ public class StubServer
     {
         if (args.Length < 2)
         {
-            Console.WriteLine("usage: StubServer.exe <folder> <port> [--no-head-length]");
+            Console.WriteLine("usage: StubServer.exe <folder> <port> [--no-head-length] [--no-range]");
             return;
         }
         StubServer server = new StubServer(args[0], int.Parse(args[1]));
         server.HeadLength = !args.Contains("--no-head-length");
+        server.Ranges = !args.Contains("--no-range");
         server.Start();
         Console.WriteLine("serving " + args[0] + " at " + server.baseUrl);
         Thread.Sleep(Timeout.Infinite);
@@ -211,7 +216,7 @@ public class StubServer
     {
         long length = new FileInfo(file).Length;
         long start = 0, end = length - 1;
-        if (range != null && range.StartsWith("bytes="))
+        if (Ranges && range != null && range.StartsWith("bytes="))
         {
             string[] bounds = range.Substring(6).Split('-');
             start = long.Parse(bounds[0]);

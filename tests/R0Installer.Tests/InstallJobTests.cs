@@ -34,12 +34,14 @@ namespace R0Installer.Tests
         }
 
         [Theory]
-        [InlineData(true, 3)]
-        [InlineData(false, 0)]
-        public void LargeFileComesDownByteForByte(bool headLength, int rangedRequests)
+        [InlineData(true, true, 3, 0)]
+        [InlineData(false, true, 0, 1)]
+        [InlineData(true, false, 9, 1)] // three tries of each of three chunks, then one plain GET
+        public void LargeFileComesDownByteForByte(bool headLength, bool ranges, int rangedRequests, int plainRequests)
         {
             using (Site site = new Site(Releases, headLength))
             {
+                site.Server.Ranges = ranges;
                 // The stand-in exe still runs with data after it, so it can stand for a large installer.
                 string served = Path.Combine(site.Served, "client_setup.exe");
                 byte[] padding = new byte[25 * 1024 * 1024];
@@ -51,7 +53,7 @@ namespace R0Installer.Tests
                 Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(Path.Combine(site.Temp, "r0_arena_v2.0.0.exe")));
                 var downloads = site.Server.Requests.Where(r => r.StartsWith("GET /files/client_setup.exe")).ToList();
                 Assert.Equal(rangedRequests, downloads.Count(r => r.Contains("bytes=")));
-                Assert.Equal(rangedRequests == 0 ? 1 : 0, downloads.Count(r => !r.Contains("bytes=")));
+                Assert.Equal(plainRequests, downloads.Count(r => !r.Contains("bytes=")));
             }
         }
     }
