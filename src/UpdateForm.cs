@@ -411,10 +411,7 @@ namespace R0Installer
                 if (!updateSuccess)
                 {
                     OnStatusUpdate("更新失败，请稍后重试");
-                    // The hold file is removed here only for incremental paths; after a full
-                    // update the hold file is left in place, since a successful incremental branch
-                    // already deleted it and the full branch never does.
-                    if (updateMode == UpdateMode.AntiCheat && isIncrementalUpdate)
+                    if (updateMode == UpdateMode.AntiCheat)
                     {
                         DeleteHoldFile();
                     }
@@ -427,6 +424,10 @@ namespace R0Installer
             {
                 OnStatusUpdate($"更新出错: {ex.Message}");
                 Console.WriteLine($"ERROR: {ex.Message}");
+                if (updateMode == UpdateMode.AntiCheat)
+                {
+                    DeleteHoldFile();
+                }
                 await Task.Delay(5000);
                 Application.Exit();
             }

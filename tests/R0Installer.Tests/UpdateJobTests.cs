@@ -92,6 +92,17 @@ namespace R0Installer.Tests
         }
 
         [Fact]
+        public void FailedAntiCheatUpdateReleasesTheHold()
+        {
+            using (Site site = NewSite())
+            {
+                File.Delete(Path.Combine(site.Served, "ac_setup.exe"));
+                site.Run("R0Installer.exe", "update_ac 1.0.0");
+                Assert.False(File.Exists(Path.Combine(site.Temp, "ac.hold_install")));
+            }
+        }
+
+        [Fact]
         public void UnreachableCheckPrintsError()
         {
             using (Site site = NewSite())
