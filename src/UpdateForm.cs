@@ -350,7 +350,6 @@ namespace R0Installer
 
                 UpdateVersionLabel(updateInfo.latest_version);
                 bool updateSuccess = false;
-                bool isIncrementalUpdate = false;
 
                 switch (updateInfo.update_type)
                 {
@@ -367,7 +366,6 @@ namespace R0Installer
                         break;
 
                     case "incremental":
-                        isIncrementalUpdate = true;
                         OnStatusUpdate("正在准备增量更新...");
                         updateSuccess = await updateManager.PerformIncrementalUpdate(
                             updateInfo.download_url, installPath);
@@ -384,7 +382,6 @@ namespace R0Installer
                         break;
 
                     case "multi_incremental":
-                        isIncrementalUpdate = true;
                         OnStatusUpdate("正在准备增量更新...");
                         updateSuccess = await updateManager.PerformMultiIncrementalUpdate(
                             updateInfo.incremental_updates, installPath);
