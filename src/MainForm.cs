@@ -1110,7 +1110,7 @@ namespace R0Installer
                         lastSpeedUpdateTime = now;
                     }
                     
-                    int overallPercent = (int)e.ProgressPercentage;
+                    int overallPercent = e.ProgressPercentage;
                     string sizeInfo = totalBytes > 0 
                         ? $"{FormatFileSize(downloadedBytes)}/{FormatFileSize(totalBytes)}" 
                         : FormatFileSize(downloadedBytes);

@@ -276,7 +276,7 @@ namespace R0Installer
             // Fill width is a share of the track width, e.g. a 370-pixel track at 45% gives
             // (int)(370 * 45 / 100.0) = 166 pixels; percent is not clamped, so values outside 0 to
             // 100 yield a negative or overlong fill.
-            int newWidth = (int)((double)progressBar.Width * percent / 100.0);
+            int newWidth = (int)(progressBar.Width * percent / 100.0);
             progressFill.Width = newWidth;
             percentLabel.Text = $"{percent}%";
             if (message != null)
