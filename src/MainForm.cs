@@ -1161,41 +1161,34 @@ namespace R0Installer
         {
             UpdateStepStatus($"正在安装{name}...");
             
-            try
+            ProcessStartInfo psi = new ProcessStartInfo();
+            psi.FileName = filePath;
+            psi.Arguments = "/install /passive /norestart";
+            psi.UseShellExecute = true;
+            psi.Verb = "runas";
+            
+            using (Process process = Process.Start(psi))
             {
-                ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = filePath;
-                psi.Arguments = "/install /passive /norestart";
-                psi.UseShellExecute = true;
-                psi.Verb = "runas";
-                
-                using (Process process = Process.Start(psi))
+                if (process != null)
                 {
-                    if (process != null)
+                    await Task.Run(() => process.WaitForExit());
+                    int exitCode = process.ExitCode;
+                    
+                    if (exitCode != 0 && exitCode != 3010)
                     {
-                        await Task.Run(() => process.WaitForExit());
-                        int exitCode = process.ExitCode;
-                        
-                        if (exitCode != 0 && exitCode != 3010)
-                        {
-                            throw new Exception($"{name}安装失败，退出代码: {exitCode}");
-                        }
+                        throw new Exception($"{name}安装失败，退出代码: {exitCode}");
                     }
-                }
-                
-                if (File.Exists(filePath))
-                {
-                    try 
-                    { 
-                        await Task.Delay(500);
-                        File.Delete(filePath); 
-                    }
-                    catch { }
                 }
             }
-            catch (Exception)
+            
+            if (File.Exists(filePath))
             {
-                throw;
+                try 
+                { 
+                    await Task.Delay(500);
+                    File.Delete(filePath); 
+                }
+                catch { }
             }
         }
         
