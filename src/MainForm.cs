@@ -1091,12 +1091,11 @@ namespace R0Installer
             {
                 client.Headers.Add("User-Agent", USER_AGENT);
                 
-                DownloadProgressChangedEventHandler handler = null;
                 lastDownloadedBytes = 0;
                 lastSpeedUpdateTime = DateTime.Now;
                 currentSpeed = 0;
                 
-                handler = (s, e) =>
+                DownloadProgressChangedEventHandler handler = (s, e) =>
                 {
                     long totalBytes = e.TotalBytesToReceive > 0 ? e.TotalBytesToReceive : knownFileSize;
                     long downloadedBytes = e.BytesReceived;
@@ -1125,7 +1124,6 @@ namespace R0Installer
         
         private async Task RunInstaller(string filePath, string name, bool deleteAfter)
         {
-            Exception exception = null;
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -1145,12 +1143,7 @@ namespace R0Installer
                     try { await Task.Delay(500); File.Delete(filePath); } catch { }
                 }
             }
-            catch (Exception ex)
-            {
-                exception = ex;
-            }
-            
-            if (exception != null)
+            catch (Exception)
             {
                 UpdateStepStatus($"{name}安装失败，但程序将继续运行...");
                 await Task.Delay(2000);
